@@ -141,11 +141,11 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
             while (waitComplete == false)
             {
                 System.Windows.Forms.Application.DoEvents();
-                // Checks the handle every 200 ms between DoEvents calls. This method returns true
-                // whatever the outcome of the send.
+                // Checks the handle every 200 ms between DoEvents calls. The outcome of the send
+                // is the client's Result, false where the send failed.
                 waitComplete = waitHandle[0].WaitOne(200, false);
             }
-            return true;
+            return mailClient.Result;
         }
 
         #endregion
