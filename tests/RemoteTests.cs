@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using BrariVan.Core.Credential;
@@ -9,7 +11,7 @@ namespace BrariVan.Core.SystemNotification.Tests
 {
     /// <summary>
     /// The remote flavour: SystemNotificationServer serves this process's component over tcp on
-    /// this machine, at the host and port of the deployment spec, and SystemNotificationRemote calls it.
+    /// this machine, at the host and port of the deployment spec, and a caller's SystemNotificationRemote calls it.
     /// </summary>
     public class RemoteTests
     {
@@ -22,9 +24,21 @@ namespace BrariVan.Core.SystemNotification.Tests
             serverThread.Join();
             Assert.True(server.IsRunning);
 
-            using (SystemNotificationRemote remote = new SystemNotificationRemote())
+            // A caller's configuration names the remoting flavour; the server reads this process's own.
+            Environment.SetEnvironmentVariable("BRARIVAN_CONFIG", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client.config.xml"));
+            SystemNotification remote;
+            try
             {
-                remote.OnInit(new SecurityCredentials("remote caller"));
+                remote = SystemNotificationFactory.GetInstance(new SecurityCredentials("remote caller"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BRARIVAN_CONFIG", null);
+            }
+
+            using (remote)
+            {
+                Assert.IsType<SystemNotificationRemote>(remote);
                 int messageId = remote.SendNotification(NotificationEngineType.EMail, TestData.NewMessage("Sent over remoting"));
 
                 Assert.Equal("Sent over remoting", remote.GetNotificationMessage(messageId).Subject);
