@@ -66,8 +66,14 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                 // FileMode.Create truncates any existing file of that name left over from an
                 // earlier send.
                 FileStream fs = new FileStream(filePath, FileMode.Create);
-                fs.Write(attachment.FileData, 0, attachment.FileData.Length);
-                fs.Close();
+                try
+                {
+                    fs.Write(attachment.FileData, 0, attachment.FileData.Length);
+                }
+                finally
+                {
+                    fs.Close();
+                }
 
                 // Attachment paths use the same ';'-terminated list form as the address strings.
                 attachments += (filePath + ";");

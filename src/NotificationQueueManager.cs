@@ -26,8 +26,9 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
         /// <summary>
         /// Frees messages an engine marked but never cleared within resetTimeoutMinutes, so another
         /// engine can pick them up. A timeout of 0 frees every marked message older than now.
+        /// Given an engineId, only the messages that engine marked are freed.
         /// </summary>
-        public void ResetOldMessages(int resetTimeoutMinutes)
+        public void ResetOldMessages(int resetTimeoutMinutes, string engineId = null)
         {
             using (BrariVan.Core.DataAccess.DataAccess da = DataAccessFactory.GetInstance())
             {
@@ -41,6 +42,10 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                     // Only marked messages qualify; unmarked ones waiting for their send date must
                     // keep their StatusDate.
                     parameters.Add(Parameter.IsNotNull("EngineInstanceId"));
+                    if (engineId != null)
+                    {
+                        parameters.Add(Parameter.Equal("EngineInstanceId", engineId));
+                    }
 
                     DBSession session = da.OpenSession(_credentials);
                     try

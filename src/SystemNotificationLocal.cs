@@ -27,6 +27,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 		private static InstanceInformation InstanceInfo;
 		private static IInstanceCreationStrategy CreationStrategy;
 		private static bool IsCreationStrategyInitialized;
+		private static InstanceCreationStrategyType ConfiguredCreationStrategyType;
 		/// <summary>
 		/// Static flags, shared across instances, that limit dispose and release warnings to one
 		/// until the next success.
@@ -821,9 +822,8 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 		private SystemNotificationImpl GetImplementationInstance()
 		{
 			SystemNotificationImpl implementationInstance = null;
-			// This stays 0 unless this call is the one that resolves the strategy, so only that
-			// first implementation instance receives the configured strategy type at the end of
-			// the method.
+			// Read from configuration only by the call that resolves the strategy, which keeps it
+			// in ConfiguredCreationStrategyType for every implementation instance.
 			InstanceCreationStrategyType creationStrategyType = 0;
 
 			// Double-checked locking: the outer test skips the lock once set, and the inner test
@@ -836,6 +836,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                     {
                         ImplementationClassName = ConfigurationManager.DeploymentSpec.ImplementationClass;
                         creationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
+                        ConfiguredCreationStrategyType = creationStrategyType;
 
                         ConfigurationSection section =
                             RampComponentConfiguration.GetComponentFrameworkConfigurationSection();
@@ -865,9 +866,10 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                         throw new SystemNotificationException(ErrorCode.ComponentInitializationError, "SystemNotification Strategy");
                     }
 
-                    // The singleton is fetched and initialized inside the lock, so it is
-                    // initialized only by the thread that resolved the strategy.
-                    if (CreationStrategy is SingletonInstanceCreationStrategy)
+                    // The singleton is fetched and initialized inside the lock, and only while the
+                    // flag is still false, so it is initialized only by the thread that resolved
+                    // the strategy.
+                    if (!IsCreationStrategyInitialized && CreationStrategy is SingletonInstanceCreationStrategy)
                     {
                         // Initialization: For the singleton instance, we must initialize it only once
                         implementationInstance = (SystemNotificationImpl) CreationStrategy.GetInstance(ImplementationClassName);
@@ -893,8 +895,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                 }
             }
 
-			// On calls that did not resolve the strategy this assigns 0, not the configured type.
-			implementationInstance.CreationStrategyType = creationStrategyType;
+			implementationInstance.CreationStrategyType = ConfiguredCreationStrategyType;
 			
 			return implementationInstance;
 		}

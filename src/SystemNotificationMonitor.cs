@@ -281,6 +281,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
             Log.Info(ServiceLoggingCategory, "Sending {0} messages...", queuedMessages.Count);
 
             int errors = 0;
+            int processed = 0;
             Stopwatch sw = new Stopwatch();
 
             // Send one by one
@@ -310,6 +311,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                     Log.Error(ex, "Failed to send message ID={0}", msgId);
                     errors++;
                 }
+                processed++;
 
                 // Checked after every message, so at most one more send happens after a stop
                 // request.
@@ -320,8 +322,9 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                     // Clear the rest of the marked messages.
                     NotificationQueueManager manager = new NotificationQueueManager(this.Credentials);
                     // One minute is used instead of SendTimeoutMinutes so that claims held by this
-                    // stopping worker do not wait out the full timeout before being released.
-                    manager.ResetOldMessages(1); // Suggesting 1 minute to ensure that they are cleared on next start up.
+                    // stopping worker do not wait out the full timeout before being released; the
+                    // claims of other workers are left to them.
+                    manager.ResetOldMessages(1, MonitorId); // Suggesting 1 minute to ensure that they are cleared on next start up.
                     
                     // No further messages are sent once a stop is seen; the rest stay for the
                     // reset above or the next cycle.
@@ -329,10 +332,10 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                 }
             }
 
-            // Success count is the claimed total minus failures, e.g. 10 claimed with 2 errors
-            // logs "8 of 10".
+            // Success count is the attempted total minus failures, e.g. 10 claimed with 2 errors
+            // logs "8 of 10", and a stop after 3 sends with none failed logs "3 of 10".
             Log.Info(ServiceLoggingCategory, "Processed {0} of {1} messages in {2} seconds",
-                queuedMessages.Count - errors, queuedMessages.Count, sw.Stop().ElapsedSeconds());                
+                processed - errors, queuedMessages.Count, sw.Stop().ElapsedSeconds());                
         }
 
         #endregion        

@@ -480,7 +480,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 	internal static class InterceptorHelper {
 		private static Object _interceptorCreationLock = new Object();
 		private static Type _interceptorClassReflectedType = null;
-		private static bool _interceptorClassInitialized = false;
+		private static volatile bool _interceptorClassInitialized = false;
 
 		public static SystemNotificationInterceptor GetInterceptorInstance() {
 			SystemNotificationInterceptor result = null;
@@ -488,7 +488,6 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 			if (_interceptorClassInitialized == false) {
 				lock (_interceptorCreationLock) {
 					if (_interceptorClassInitialized == false) {
-						_interceptorClassInitialized = true;
 						try {
 							string interceptorClassName = null;
 							interceptorClassName = SystemNotification.ConfigurationManager.DeploymentSpec.InterceptorClass;
@@ -498,6 +497,9 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 									throw new SystemNotificationException(ErrorCode.ComponentInitializationError, "Service Interceptor type: " + interceptorClassName);
 								}
 							}
+							// Set once the type is resolved, so no thread takes the default in its
+							// place and a failed resolution is tried again on the next call.
+							_interceptorClassInitialized = true;
 						}
 						catch (BaseException) {
 							throw;

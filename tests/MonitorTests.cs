@@ -70,6 +70,28 @@ namespace BrariVan.Core.SystemNotification.Tests
             Assert.Null(left.Single(entry => entry.Key.StartsWith("Block")).Value);
         }
 
+        [Fact]
+        public void MonitorStoppedMidCycle_LeavesOtherWorkersClaimsAlone()
+        {
+            TestData.ClearQueue();
+            TestData.Store(Queued("Other worker's claim", "EMail", "other worker", 5),
+                Queued("Before stop", "EMail", null, 0), Queued("After stop", "EMail", null, 0));
+            SystemNotificationMonitor monitor = new SystemNotificationMonitor(Service, 15, 10, 60);
+            SmtpReceiver.Instance.Received = mail => monitor.Stop();
+            try
+            {
+                monitor.Start();
+            }
+            finally
+            {
+                SmtpReceiver.Instance.Received = null;
+                monitor.Stop();
+            }
+
+            Assert.Equal(1, new[] { "Before stop", "After stop" }.Sum(subject => SmtpReceiver.Instance.WithSubject(subject).Count));
+            Assert.Equal("other worker", TestData.Queue().Single(queued => queued.Message.Subject == "Other worker's claim").EngineInstanceId);
+        }
+
         private static QueuedMessage Queued(string subject, string engineName, string claimedBy, int claimedMinutesAgo)
         {
             QueuedMessage queued = new QueuedMessage();

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using BrariVan.Core.BOM.Notification;
@@ -128,6 +129,43 @@ namespace BrariVan.Core.SystemNotification.Tests
                     () => service.ScheduleNotification("BadClass", TestData.NewMessage("Bad class"), DateTime.Now));
                 Assert.Equal(SystemNotificationErrorCode.FailedToCreateNotificationEngine, badClass.ErrorCode);
             }
+        }
+
+        [Fact]
+        public void InterceptorLookup_UnknownClass_FailsEveryInstanceNotJustTheFirst()
+        {
+            // A fresh application domain, so the interceptor type is resolved from this configuration.
+            string config = Path.Combine(Path.GetTempPath(), "bad-interceptor.config.xml");
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "brarivan.config.xml"))
+                .Replace("interceptorClass=\"\"", "interceptorClass=\"No.Such.Interceptor, Nowhere\""));
+            AppDomain domain = AppDomain.CreateDomain("Unknown interceptor", null, AppDomain.CurrentDomain.SetupInformation);
+            Environment.SetEnvironmentVariable("BRARIVAN_CONFIG", config);
+            try
+            {
+                domain.DoCallBack(GetTwoInstances);
+                Assert.Equal(2, domain.GetData("failures"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BRARIVAN_CONFIG", null);
+            }
+        }
+
+        private static void GetTwoInstances()
+        {
+            int failures = 0;
+            for (int attempt = 0; attempt < 2; attempt++)
+            {
+                try
+                {
+                    SystemNotificationFactory.GetInstance(Caller).Dispose();
+                }
+                catch (SystemNotificationException)
+                {
+                    failures++;
+                }
+            }
+            AppDomain.CurrentDomain.SetData("failures", failures);
         }
 
         [Fact]

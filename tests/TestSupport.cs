@@ -36,6 +36,11 @@ namespace BrariVan.Core.SystemNotification.Tests
 
         private readonly List<ReceivedMail> _mails = new List<ReceivedMail>();
 
+        /// <summary>
+        /// Called with each mail before it is acknowledged.
+        /// </summary>
+        public Action<ReceivedMail> Received;
+
         private SmtpReceiver(int port)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
@@ -94,6 +99,10 @@ namespace BrariVan.Core.SystemNotification.Tests
                         lock (_mails)
                         {
                             _mails.Add(mail);
+                        }
+                        if (Received != null)
+                        {
+                            Received(mail);
                         }
                         mail = new ReceivedMail();
                     }

@@ -154,12 +154,16 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
         }
 
         /// <summary>
-        /// Each address is parsed by MailAddress, which throws on the first malformed one. Cc and
-        /// Bcc are read here without the null checks that SendNotification applies.
+        /// Each address is parsed by MailAddress, which throws on the first malformed one. A
+        /// missing sender passes, as SendNotification allows it. Cc and Bcc are read here without
+        /// the null checks that SendNotification applies.
         /// </summary>
         public override void ValidateMessage(Message message)
         {
-            ValidateAddress(message.FromAddress);
+            if (message.FromAddress != null)
+            {
+                ValidateAddress(message.FromAddress);
+            }
 
             foreach (ToAddress contact in message.ToAddresses)
             {
