@@ -83,7 +83,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 
             // SendMessage2 returns a bool, which becomes Result; the written attachment files are
             // left in place afterwards.
-            Result = ((MapiMail.IMapiMailEngine)mailEngine).SendMessage2(_mapiProfileName, _mapiProfilePassword,
+            Result = mailEngine.SendMessage2(_mapiProfileName, _mapiProfilePassword,
                                              _message.Subject, toAddresses,
                                              ccAddresses, bccAddresses,
                                              _message.Body, attachments);

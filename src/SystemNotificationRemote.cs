@@ -1130,7 +1130,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 			// -- Initialize it with this instance's credentials...
 			_interceptor.OnInit(_credentials);
 			// -- Pass the remoting proxy to the "real" instance that this instance is proxying as the way of communication...
-			_interceptor.SecureDelegator = (ISystemNotificationSecureDelegator)tmpProxy;
+			_interceptor.SecureDelegator = tmpProxy;
 		}
 
 		/// <summary>
