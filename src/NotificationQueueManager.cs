@@ -66,14 +66,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                             // Refreshing StatusDate restarts the timeout clock for the freed
                             // message.
                             message.StatusDate = DateTime.Now;
-                            try
-                            {
-                                da.UpdateObject(session, message);
-                            }
-                            catch (Exception)
-                            {
-                                throw;
-                            }
+                            da.UpdateObject(session, message);
                         }
                         // All updates commit together; if any update fails, the catch below rolls
                         // the whole batch back and no message is freed.
@@ -125,20 +118,13 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                         {
                             message.EngineInstanceId = engineId;
                             message.StatusDate = DateTime.Now;
-                            try
+                            da.UpdateObject(session, message);
+                            messagesMarked++;
+                            // The count is checked after the update, so at least one message
+                            // is claimed even when messageBlockSize is 0 or negative.
+                            if (messagesMarked >= messageBlockSize)
                             {
-                                da.UpdateObject(session, message);
-                                messagesMarked++;
-                                // The count is checked after the update, so at least one message
-                                // is claimed even when messageBlockSize is 0 or negative.
-                                if (messagesMarked >= messageBlockSize)
-                                {
-                                    break;
-                                }
-                            }
-                            catch (Exception)
-                            {
-                                throw;
+                                break;
                             }
                         }
                         da.CloseSession(session, true);

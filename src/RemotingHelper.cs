@@ -55,8 +55,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 		public int RemotingPort {
 			get {
 				if (_remotingPort <= 0) {
-					string remotingPort = "";
-					remotingPort = DeploymentSpec.RemotingPort.ToString();
+					string remotingPort = DeploymentSpec.RemotingPort.ToString();
 
 					try {
 						_remotingPort = int.Parse(remotingPort);

@@ -173,8 +173,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
                 Type implementationClass = Type.GetType(implementationClassname);                
                 string engineProviderName = engineConfiguration[ProviderKeyName];
                 NotificationConfigurationDictionary providerDictionary = GetProviderConfiguration(engineProviderName);
-                object engineObj = Activator.CreateInstance(implementationClass, new object[] { GetComponentCredentials(), engineConfiguration, providerDictionary });
-                engine = (NotificationEngine)engineObj;
+                engine = (NotificationEngine)Activator.CreateInstance(implementationClass, new object[] { GetComponentCredentials(), engineConfiguration, providerDictionary });
             }
             catch (Exception ex)
             {
@@ -567,8 +566,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
             // credentials the component authenticates with.
             string cname = "SystemNotification";
             string cpass = ComponentEncryption.CreateComponentPassword(cname);
-            ComponentName cn = new ComponentName(cname, cpass);
-            return cn;
+            return new ComponentName(cname, cpass);
         }
 
         #endregion

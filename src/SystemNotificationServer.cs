@@ -118,7 +118,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 					systemNotification.OnRegister();
 				}
 
-				message = string.Format("*** Successfully started SystemNotification Service");
+				message = "*** Successfully started SystemNotification Service";
 				ConfigurationLog.Info(message);
 				IsRunning = true;
 				if (EnableServerMode) {
@@ -489,8 +489,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 				lock (_interceptorCreationLock) {
 					if (_interceptorClassInitialized == false) {
 						try {
-							string interceptorClassName = null;
-							interceptorClassName = SystemNotification.ConfigurationManager.DeploymentSpec.InterceptorClass;
+							string interceptorClassName = SystemNotification.ConfigurationManager.DeploymentSpec.InterceptorClass;
 							if (ValueUtility.IsNotEmptyOrNullString(interceptorClassName)) {
 								_interceptorClassReflectedType = Type.GetType(interceptorClassName);
 								if (_interceptorClassReflectedType == null) {
