@@ -28,7 +28,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
         #region Local Member Variables
 
         private const string NotificationEnginesSectionName = "notificationEngines";
-        private const string NotificationproviderSectionName = "notificationProviders";
+        private const string NotificationProviderSectionName = "notificationProviders";
         private const string ImplementationClassKeyName = "implementationClass";
         private const string ProviderKeyName = "providerName";
         
@@ -211,7 +211,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 
         private NotificationConfigurationDictionary GetProviderConfiguration(string providerName)
         {
-            ConfigurationSection configSection = SystemNotification.Configuration.GetSubsection(NotificationproviderSectionName);
+            ConfigurationSection configSection = SystemNotification.Configuration.GetSubsection(NotificationProviderSectionName);
             ConfigurationParametersDictionary configParameters = configSection.GetParameters();
             if (configParameters.ContainsKey(providerName))
             {

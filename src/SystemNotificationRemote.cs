@@ -1122,7 +1122,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 			// Activator.GetObject only builds a transparent proxy and does not contact the server.
 			// Connection failures show up on the first forwarded call, as the SocketException
 			// handlers there expect.
-			SystemNotificationRemoteProxy tmpProxy = this.GetServiceRemoteProxy();
+			SystemNotificationRemoteProxy remoteProxy = this.GetServiceRemoteProxy();
 			// -- Create an interceptor that will ensure that when the original instance is asked to do something 
 			//    (be it in terms of an event, a triggered any form of response, or whatever), 
 			//    that execution is brought here for the responder instance's code to perform our required action.
@@ -1130,7 +1130,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl
 			// -- Initialize it with this instance's credentials...
 			_interceptor.OnInit(_credentials);
 			// -- Pass the remoting proxy to the "real" instance that this instance is proxying as the way of communication...
-			_interceptor.SecureDelegator = tmpProxy;
+			_interceptor.SecureDelegator = remoteProxy;
 		}
 
 		/// <summary>

@@ -243,12 +243,12 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl {
 		public InstanceInformation GetInstanceInformation() {
 			if (_instanceInfo != null)
 				return _instanceInfo;
-			InstanceInformation impl = SystemNotificationFactory.GetInstanceInformation();
+			InstanceInformation implementationInfo = SystemNotificationFactory.GetInstanceInformation();
 			_instanceInfo = new InstanceInformation("N/A", "SystemNotification", "Service"
 				, RemotingHelper.GetLocalURI(), Environment.MachineName
 				, RemotingHelper.RemotingPort.ToString(), RemotingHelper.RemotingRegistrationName
-				, impl.ImplementationClassName, ComponentInstanceType.Remoting.ToString()
-				, impl.ImplementationAssemblyVersion);
+				, implementationInfo.ImplementationClassName, ComponentInstanceType.Remoting.ToString()
+				, implementationInfo.ImplementationAssemblyVersion);
 			return _instanceInfo;
 		}
 

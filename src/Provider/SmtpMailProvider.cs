@@ -44,10 +44,10 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
             _hostName = _configurationSettings[_hostNameKey];
 
             // get whether authentication needs to be performed
-            string authS = _configurationSettings[_authenticateKey];
+            string authenticateValue = _configurationSettings[_authenticateKey];
             // Credentials are read, and the password decrypted, only when authentication is
             // enabled; otherwise no credentials are sent.
-            if (!String.IsNullOrEmpty(authS) && authS.Equals(TrueValue, StringComparison.InvariantCultureIgnoreCase))
+            if (!String.IsNullOrEmpty(authenticateValue) && authenticateValue.Equals(TrueValue, StringComparison.InvariantCultureIgnoreCase))
             {
                 _authenticate = true;
                 _username = _configurationSettings[_usernameKey];
@@ -87,7 +87,7 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
                 _smtp = CreateSmtp();
             }
 
-            string fromEmailAddress;
+            string emailAddress;
             string currentEmailTypeSetting = BrariVan.Core.ServiceManagement.ServiceManagement.ConfigurationManager.PlugInRequestMonitorConfiguration.EmailType;
             // Any e-mail type setting that contains "LOTUS" switches every address to the quoted
             // form below.
@@ -98,8 +98,8 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
             MailAddress fromMailAddress = null;
             if (message.FromAddress != null)
             {
-                fromEmailAddress = lotusMailType ? QuoteLotusEmailAddress(message.FromAddress.Address) : message.FromAddress.Address;
-                fromMailAddress = new MailAddress(fromEmailAddress, message.FromAddress.DisplayName);
+                emailAddress = lotusMailType ? QuoteLotusEmailAddress(message.FromAddress.Address) : message.FromAddress.Address;
+                fromMailAddress = new MailAddress(emailAddress, message.FromAddress.DisplayName);
             }
             // With no FromAddress, From stays null, which leaves the sender up to SmtpClient's own
             // defaults.
@@ -107,8 +107,8 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
 
             foreach (ToAddress toAddress in message.ToAddresses)
             {
-                fromEmailAddress = lotusMailType ? QuoteLotusEmailAddress(toAddress.Address) : toAddress.Address;
-                MailAddress mailAddress = new MailAddress(fromEmailAddress, toAddress.DisplayName);
+                emailAddress = lotusMailType ? QuoteLotusEmailAddress(toAddress.Address) : toAddress.Address;
+                MailAddress mailAddress = new MailAddress(emailAddress, toAddress.DisplayName);
                 mailMessage.To.Add(mailAddress);
             }
 
@@ -116,8 +116,8 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
             {
                 foreach (CcAddress contact in message.CcAddresses)
                 {
-                    fromEmailAddress = lotusMailType ? QuoteLotusEmailAddress(contact.Address) : contact.Address;
-                    MailAddress mailAddress = new MailAddress(fromEmailAddress, contact.DisplayName);
+                    emailAddress = lotusMailType ? QuoteLotusEmailAddress(contact.Address) : contact.Address;
+                    MailAddress mailAddress = new MailAddress(emailAddress, contact.DisplayName);
                     mailMessage.CC.Add(mailAddress);
                 }
             }
@@ -126,8 +126,8 @@ namespace BrariVan.Core.SystemNotification.SystemNotificationImpl.Provider
             {
                 foreach (BccAddress contact in message.BccAddresses)
                 {
-                    fromEmailAddress = lotusMailType ? QuoteLotusEmailAddress(contact.Address) : contact.Address;
-                    MailAddress mailAddress = new MailAddress(fromEmailAddress, contact.DisplayName);
+                    emailAddress = lotusMailType ? QuoteLotusEmailAddress(contact.Address) : contact.Address;
+                    MailAddress mailAddress = new MailAddress(emailAddress, contact.DisplayName);
                     mailMessage.Bcc.Add(mailAddress);
                 }
             }
